@@ -8,34 +8,138 @@ using Xunit;
 
 public class ControlTests
 {
-    static T Child<T>(Control control, string name) where T : Control
-    {
-        return (T)control.Controls.Find(name, true).Single();
-    }
-
-    static TreeNode Output(MultiDOAlarmCtrl control, int doIndex)
-    {
-        return Child<TreeView>(control, "doAlarmView").Nodes[0].Nodes[doIndex];
-    }
-
     [Fact]
     public void OfflineToggleIsShownOnTheNextRefresh()
     {
         CIO io = new CIO();
         io.module.aiCh = 2;
         io.module.doCh = 3;
-        MultiDOAlarmCtrl control = new MultiDOAlarmCtrl(io, true);
-        using (Form form = new Form())
+        using (Host host = new Host(io, true, new AI_AlarmStruc[2], new AI_AlarmStruc[2]))
         {
-            form.Controls.Add(control);
-            form.Show();
-            control.UpdateMultiDOAlarmStatus(new byte[2]);
-            Assert.Equal("DO_1 Normal DO OFF", Output(control, 1).Text);
+            Assert.Equal("DO_1 Normal DO OFF", host.Output(1).Text);
 
-            Child<TreeView>(control, "doAlarmView").SelectedNode = Output(control, 1);
-            control.UpdateMultiDOAlarmStatus(new byte[2]);
-            Assert.Equal(new[] { "DO_0 Normal DO OFF", "DO_1 Normal DO ON", "DO_2 Normal DO OFF" },
-                Enumerable.Range(0, 3).Select(i => Output(control, i).Text));
+            host.Select(host.Output(1));
+            host.Refresh();
+            Assert.Equal(new[] { "DO_0 Normal DO OFF 0", "DO_1 Normal DO ON 1", "DO_2 Normal DO OFF 0" }, host.Tree());
+        }
+    }
+
+    [Fact]
+    public void ReadDOShowsOutputsAndTheirAlarms()
+    {
+        using (Host host = new Host(0, false))
+        {
+            Assert.Equal(new[]
+            {
+                "DO_0 Normal DO OFF 0",
+                "DO_1 Alarm DO ON 1",
+                "  AI_0_High_Alarm(Latch) 1",
+                "  AI_1_Low_Alarm(Momentary) 0",
+                "DO_2 Normal DO ON 1",
+                "DO_3 Alarm DO OFF 0",
+                "  AI_1_High_Alarm(Momentary) 0",
+            }, host.Tree());
+        }
+    }
+
+    [Theory]
+    [InlineData(0, "$DO0000")]
+    [InlineData(1, "$DC020")]
+    public void SelectingANormalOutputTogglesItAtTheModule(int useProtocol, string write)
+    {
+        using (Host host = new Host(useProtocol, false))
+        {
+            host.Select(host.Output(2));
+            host.Select(host.Output(1));
+            host.Refresh();
+
+            Assert.Equal("DO_2 Normal DO OFF", host.Output(2).Text);
+            Assert.Equal(new[] { "$DC021", write }, host.Requests().Where(r => r.StartsWith("$DC") || r.StartsWith("$DO")));
+        }
+    }
+
+    [Theory]
+    [InlineData("btnSetPowerOn", "rdoPO", "_Power On Value", "!00040000")]
+    [InlineData("btnSetSafeValue", "rdoSA", "_Safe Value", "!00000004")]
+    public void SetValueIsReadBackInItsView(string button, string view, string text, string masks)
+    {
+        using (Host host = new Host(0, false))
+        {
+            host.Child<Button>(button).PerformClick();
+            Assert.Equal(masks, host.Send("$PR"));
+
+            host.Child<RadioButton>(view).Checked = true;
+            host.Refresh();
+            Assert.Equal(new[] { "DO_0_Not_Defined 0", "DO_1_Not_Defined 0", "DO_2" + text + " 2", "DO_3_Not_Defined 0" },
+                host.Tree().Where(line => line.StartsWith("DO")));
+            Assert.False(host.Child<Button>("btnSetPowerOn").Enabled || host.Child<Button>("btnSetSafeValue").Enabled);
+        }
+    }
+
+    [Fact]
+    public void SelectingALatchedAlarmClearsIt()
+    {
+        using (Host host = new Host(0, false))
+        using (Timer dismiss = new Timer())
+        {
+            // closes the message that the control shows before it clears the latch
+            dismiss.Interval = 100;
+            dismiss.Tick += (s, e) => Application.OpenForms.Cast<Form>().Last().Close();
+            dismiss.Start();
+            host.Select(host.Output(1).Nodes[0]);
+            dismiss.Stop();
+            Assert.Equal("!00000000", host.Send("$AO01"));
+
+            host.Refresh();
+            Assert.Equal("DO_1 Alarm DO OFF 0", host.Tree()[1]);
+        }
+    }
+
+    [Fact]
+    public void AnOutputNoAlarmNamesTurnsNormal()
+    {
+        using (Host host = new Host(0, false))
+        {
+            host.control.UpdateAlarmMap(new[] { Host.Alarm("D", 1), Host.Alarm("M", 3) }, new[] { Host.Alarm("D", 0), Host.Alarm("D", 1) });
+            host.Refresh();
+            Assert.Equal(new[] { "DO_1 Normal DO ON 1", "DO_2 Normal DO ON 1" }, host.Tree().Skip(1).Take(2));
+        }
+    }
+
+    [Fact]
+    public void AnAutoConfiguredModuleOnlineCannotBeSet()
+    {
+        using (Host host = new Host(0, true))
+        {
+            Assert.False(host.Child<Button>("btnSetPowerOn").Enabled || host.Child<Button>("btnSetSafeValue").Enabled);
+        }
+    }
+
+    [Theory]
+    [InlineData(true, AIProtocol.Refused)]
+    [InlineData(false, CIO.NoConnection)]
+    public void AFailedRequestLeavesItsOutputsAsTheyWere(bool connected, short expected)
+    {
+        using (Host host = new Host(0, false))
+        {
+            CIO io = connected ? host.io : new CIO();
+            CmdDebug cmd = new CmdDebug("GetAIAlarmDOCh_HiLo");
+            short hi = 7, lo = 7;
+            byte[] hiAICh = { 7, 7 }, loAICh = { 7, 7 };
+            Assert.Equal(expected, AIProtocol.GetAIAlarmDOCh_HiLo(io, ref cmd, 9, ref hi, ref lo, hiAICh, loAICh));
+            Assert.Equal(new[] { 7, 7, 7, 7, 7, 7 }, new[] { hi, lo }.Concat(hiAICh.Concat(loAICh).Select(b => (short)b)).Select(v => (int)v));
+        }
+    }
+
+    [Fact]
+    public void TheControlKeepsAnAlarmMappingWhenItsReadFails()
+    {
+        using (Host host = new Host(0, false))
+        {
+            host.StopModule();
+            host.control.UpdateAlarmMap(new[] { Host.Alarm("L", 1), Host.Alarm("M", 3) }, new[] { Host.Alarm("D", 0), Host.Alarm("M", 1) });
+            host.Refresh();
+            Assert.Equal(new[] { "  AI_0_High_Alarm(Latch) 1", "  AI_1_Low_Alarm(Momentary) 0" }, host.Tree().Skip(2).Take(2));
         }
     }
 }
