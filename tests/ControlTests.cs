@@ -127,7 +127,7 @@ public class ControlTests
             short hi = 7, lo = 7;
             byte[] hiAICh = { 7, 7 }, loAICh = { 7, 7 };
             Assert.Equal(expected, AIProtocol.GetAIAlarmDOCh_HiLo(io, ref cmd, 9, ref hi, ref lo, hiAICh, loAICh));
-            Assert.Equal(new[] { 7, 7, 7, 7, 7, 7 }, new[] { hi, lo }.Concat(hiAICh.Concat(loAICh).Select(b => (short)b)).Select(v => (int)v));
+            Assert.True(hi == 7 && lo == 7 && hiAICh.Concat(loAICh).All(b => b == 7));
         }
     }
 
