@@ -106,13 +106,12 @@ namespace LANNOTRA
                 return Refused;
             if (reply.Length != 1 + 4 * words.Length || reply[0] != '!')
                 return Malformed;
-            ushort[] read = new ushort[words.Length];
+            // words is the caller's own buffer, read only when the status is 0
             for (int i = 0; i < words.Length; i++)
             {
-                if (!ushort.TryParse(reply.Substring(1 + 4 * i, 4), NumberStyles.AllowHexSpecifier, CultureInfo.InvariantCulture, out read[i]))
+                if (!ushort.TryParse(reply.Substring(1 + 4 * i, 4), NumberStyles.AllowHexSpecifier, CultureInfo.InvariantCulture, out words[i]))
                     return Malformed;
             }
-            read.CopyTo(words, 0);
             return status;
         }
     }

@@ -137,7 +137,7 @@ public class ControlTests
         using (Host host = new Host(0, false))
         {
             host.StopModule();
-            host.control.UpdateAlarmMap(new[] { Host.Alarm("L", 1), Host.Alarm("M", 3) }, new[] { Host.Alarm("D", 0), Host.Alarm("M", 1) });
+            host.control.UpdateAlarmMap(host.hiAI, host.loAI);
             host.Refresh();
             Assert.Equal(new[] { "  AI_0_High_Alarm(Latch) 1", "  AI_1_Low_Alarm(Momentary) 0" }, host.Tree().Skip(2).Take(2));
         }

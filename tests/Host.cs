@@ -18,6 +18,9 @@ sealed class Host : IDisposable
 {
     public readonly CIO io;
     public MultiDOAlarmCtrl control;
+    // the online host's alarm settings
+    public readonly AI_AlarmStruc[] hiAI = { Alarm("L", 1), Alarm("M", 3) };
+    public readonly AI_AlarmStruc[] loAI = { Alarm("D", 0), Alarm("M", 1) };
     readonly Form form = new Form();
     readonly Process module;
     readonly List<string> log = new List<string>();
@@ -45,7 +48,7 @@ sealed class Host : IDisposable
         for (int i = 0; i < 100 && io.Open("127.0.0.1", port) != 0; i++)
             Thread.Sleep(100);
         Send("$DC021");
-        Start(false, new[] { Alarm("L", 1), Alarm("M", 3) }, new[] { Alarm("D", 0), Alarm("M", 1) });
+        Start(false, hiAI, loAI);
     }
 
     public Host(CIO io, bool offline, AI_AlarmStruc[] hiAI, AI_AlarmStruc[] loAI)
