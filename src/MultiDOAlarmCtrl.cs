@@ -188,10 +188,12 @@ namespace LANNOTRA
                     doAlarmMap[i].loONAICh[j] = 0;
                 }
             }
-            // The arrays start as all zeros, which is why a set command sent before any read
-            // writes 0 for the other mask.
+            // The arrays start as all zeros; each set button reads both masks from the module
+            // before it writes them.
             powerOnBit = new byte[io.module.doCh];
             safeBit = new byte[io.module.doCh];
+            // InitDO reads OffLineFlag, so it is set first.
+            OffLineFlag = ifOffline;
             InitDO(DOCh);
 
             // Queries the module for each output's alarm mapping while the control is being
@@ -199,7 +201,6 @@ namespace LANNOTRA
             getDOMapChannel();
 
 
-            OffLineFlag = ifOffline;
             activated = false;
         }
         void InitDO(int doCh)
@@ -254,12 +255,14 @@ namespace LANNOTRA
 
             status = AIProtocol.GetPower_Safe_AI(gIO, ref cmdStatus, ref po, ref sa);
 
-            // The cache and both bit arrays are overwritten even when the read returns a nonzero
-            // status.
-            powerONValue = po;
-            safeValue = sa;
-            Protocol.toBinary((uint)po, gIO.module.doCh, powerOnBit);
-            Protocol.toBinary((uint)sa, gIO.module.doCh, safeBit);
+            // The cache and both bit arrays change only when the read succeeds.
+            if (status == 0)
+            {
+                powerONValue = po;
+                safeValue = sa;
+                Protocol.toBinary((uint)po, gIO.module.doCh, powerOnBit);
+                Protocol.toBinary((uint)sa, gIO.module.doCh, safeBit);
+            }
 
             return status;
         }
@@ -383,16 +386,18 @@ namespace LANNOTRA
                             else if (hiAlarmStruct[j].alarmMode == "L")
                                 alarmMode = "Latch";
 
-                            // Adding a node matches its full text, including the mode, while
-                            // removing one below matches only the "AI_j_High_Alarm" prefix,
-                            // whatever the mode.
+                            // Adding and removing a node both match only the "AI_j_High_Alarm"
+                            // prefix, whatever the mode; a node found when adding takes the
+                            // current mode's text.
                             if (doAlarmMap[i].hiAlarmAICh[j] == 1)//add
                             {
                                 bool nodeExists = false;
                                 for (int k = 0; k < rootNode.Nodes[i].Nodes.Count; k++)
                                 {
-                                    if (rootNode.Nodes[i].Nodes[k].Text == "AI_" + j + "_High_Alarm(" + alarmMode + ")")
+                                    if (rootNode.Nodes[i].Nodes[k].Text.IndexOf("AI_" + j + "_High_Alarm") >= 0)
                                     {
+                                        if (rootNode.Nodes[i].Nodes[k].Text != "AI_" + j + "_High_Alarm(" + alarmMode + ")")
+                                            rootNode.Nodes[i].Nodes[k].Text = "AI_" + j + "_High_Alarm(" + alarmMode + ")";
                                         nodeExists = true;
                                         break;
                                     }
@@ -432,8 +437,10 @@ namespace LANNOTRA
                                 bool nodeExists = false;
                                 for (int k = 0; k < rootNode.Nodes[i].Nodes.Count; k++)
                                 {
-                                    if (rootNode.Nodes[i].Nodes[k].Text == "AI_" + j + "_Low_Alarm(" + alarmMode + ")")
+                                    if (rootNode.Nodes[i].Nodes[k].Text.IndexOf("AI_" + j + "_Low_Alarm") >= 0)
                                     {
+                                        if (rootNode.Nodes[i].Nodes[k].Text != "AI_" + j + "_Low_Alarm(" + alarmMode + ")")
+                                            rootNode.Nodes[i].Nodes[k].Text = "AI_" + j + "_Low_Alarm(" + alarmMode + ")";
                                         nodeExists = true;
                                     }
                                 }
@@ -480,7 +487,7 @@ namespace LANNOTRA
                         {
                             for (int k = 0; k < rootNode.Nodes[i].Nodes.Count; k++)
                             {
-                                if (rootNode.Nodes[i].Nodes[k].Text.IndexOf("AI_" + j) >= 0)
+                                if (rootNode.Nodes[i].Nodes[k].Text.IndexOf("AI_" + j + "_High_Alarm") >= 0)
                                 {
                                     if (rootNode.Nodes[i].Nodes[k].ImageIndex != 1)
                                         rootNode.Nodes[i].Nodes[k].ImageIndex = 1;
@@ -491,7 +498,7 @@ namespace LANNOTRA
                         {
                             for (int k = 0; k < rootNode.Nodes[i].Nodes.Count; k++)
                             {
-                                if (rootNode.Nodes[i].Nodes[k].Text.IndexOf("AI_" + j) >= 0)
+                                if (rootNode.Nodes[i].Nodes[k].Text.IndexOf("AI_" + j + "_High_Alarm") >= 0)
                                 {
                                     if (rootNode.Nodes[i].Nodes[k].ImageIndex != 0)
                                         rootNode.Nodes[i].Nodes[k].ImageIndex = 0;
@@ -503,7 +510,7 @@ namespace LANNOTRA
                         {
                             for (int k = 0; k < rootNode.Nodes[i].Nodes.Count; k++)
                             {
-                                if (rootNode.Nodes[i].Nodes[k].Text.IndexOf("AI_" + j) >= 0)
+                                if (rootNode.Nodes[i].Nodes[k].Text.IndexOf("AI_" + j + "_Low_Alarm") >= 0)
                                 {
                                     if (rootNode.Nodes[i].Nodes[k].ImageIndex != 1)
                                         rootNode.Nodes[i].Nodes[k].ImageIndex = 1;
@@ -514,7 +521,7 @@ namespace LANNOTRA
                         {
                             for (int k = 0; k < rootNode.Nodes[i].Nodes.Count; k++)
                             {
-                                if (rootNode.Nodes[i].Nodes[k].Text.IndexOf("AI_" + j) >= 0)
+                                if (rootNode.Nodes[i].Nodes[k].Text.IndexOf("AI_" + j + "_Low_Alarm") >= 0)
                                 {
                                     if (rootNode.Nodes[i].Nodes[k].ImageIndex != 0)
                                         rootNode.Nodes[i].Nodes[k].ImageIndex = 0;
@@ -647,6 +654,7 @@ namespace LANNOTRA
         #region event
         private void btnSetPowerOn_Click(object sender, EventArgs e)
         {
+            GetPowerOnSafeConfig(ref powerONValue, ref safeValue);
             for (int i = 0; i < DOCh; i++)
             {
                 // Reads the bit from the node text that UpdateMultiDOAlarmStatus last wrote. Only
@@ -658,13 +666,13 @@ namespace LANNOTRA
                     powerOnBit[i] = 0;
             }
 
-            // Both masks are always sent together. The other mask goes out as whatever safeBit or
-            // powerOnBit currently holds: the last values read from the module, or zeros if
-            // nothing has been read yet.
+            // Both masks are always sent together. The other mask goes out as read from the module
+            // just before, or, if that read failed, as last read (zeros if never).
             SetPowerOnSafeValue();
         }
         private void btnSetSafeValue_Click(object sender, EventArgs e)
         {
+            GetPowerOnSafeConfig(ref powerONValue, ref safeValue);
             for (int i = 0; i < DOCh; i++)
             {
                 if (rootNode.Nodes[i].Text.IndexOf("Normal DO ON") >= 0)
@@ -682,11 +690,11 @@ namespace LANNOTRA
             if (strNode.IndexOf("Normal DO") >= 0)
             {
                 int chIndex;
-                // Takes only the single character at index 3 of the node text. "DO_5 Normal DO ON"
-                // gives DO 5, and "AI_2_High_Alarm(Latch)" gives AI channel 2. The parse therefore
-                // depends on the text formats written in UpdateMultiDOAlarmStatus and
-                // ShowAlarmMap.
-                chIndex = Convert.ToInt16(strNode.Substring(3, 1));
+                // Takes the digits from index 3 of the node text up to the space after them, and
+                // below up to the "_" after them. "DO_12 Normal DO ON" gives DO 12, and
+                // "AI_2_High_Alarm(Latch)" gives AI channel 2. The parse therefore depends on the
+                // text formats written in UpdateMultiDOAlarmStatus and ShowAlarmMap.
+                chIndex = Convert.ToInt16(strNode.Substring(3, strNode.IndexOf(' ') - 3));
                 // Only normal outputs flip between 0 and 1. Alarm-driven outputs keep their
                 // status, but UpdateOutputDO is still called for them.
                 if (!doAlarmMap[chIndex].isAlarmDO)
@@ -696,7 +704,7 @@ namespace LANNOTRA
             else if (strNode.IndexOf("Latch") >= 0)
             {
                 short chIndex, hilo;
-                chIndex = Convert.ToInt16(strNode.Substring(3, 1));
+                chIndex = Convert.ToInt16(strNode.Substring(3, strNode.IndexOf('_', 3) - 3));
                 hilo = 0;
 
                 // 1 selects "High" and 0 selects "Low", matching the order of hilotxt in
@@ -762,10 +770,11 @@ namespace LANNOTRA
                 Protocol.toBinary(doValue, DOCh, uint_num);
             }
 
-            // Statuses are copied whatever the status code is, so each refresh replaces the state
+            // Statuses are copied only when the read succeeds, so a failed read keeps the state
             // shown for every output.
-            for (int i = 0; i < DOCh; i++)
-                doAlarmMap[i].status = uint_num[i];
+            if (status == 0)
+                for (int i = 0; i < DOCh; i++)
+                    doAlarmMap[i].status = uint_num[i];
 
             return status;//Status
         }

@@ -8,19 +8,31 @@ using Xunit;
 
 public class ControlTests
 {
+    // the online host's view after its first refresh
+    static readonly string[] OnlineView =
+    {
+        "DO_0 Normal DO OFF 0",
+        "DO_1 Alarm DO ON 1",
+        "  AI_10_High_Alarm(Latch) 1",
+        "  AI_10_Low_Alarm(Momentary) 0",
+        "DO_2 Normal DO ON 1",
+        "DO_3 Alarm DO OFF 0",
+        "  AI_1_High_Alarm(Momentary) 0",
+    };
+
     [Fact]
     public void OfflineToggleIsShownOnTheNextRefresh()
     {
         CIO io = new CIO();
         io.module.aiCh = 2;
-        io.module.doCh = 3;
+        io.module.doCh = 11;
         using (Host host = new Host(io, true, new AI_AlarmStruc[2], new AI_AlarmStruc[2]))
         {
-            Assert.Equal("DO_1 Normal DO OFF", host.Output(1).Text);
+            Assert.Equal("DO_10 Normal DO OFF", host.Output(10).Text);
 
-            host.Select(host.Output(1));
+            host.Select(host.Output(10));
             host.Refresh();
-            Assert.Equal(new[] { "DO_0 Normal DO OFF 0", "DO_1 Normal DO ON 1", "DO_2 Normal DO OFF 0" }, host.Tree());
+            Assert.Equal(new[] { "DO_10 Normal DO ON 1" }, host.Tree().Where(line => !line.Contains("OFF 0")));
         }
     }
 
@@ -29,16 +41,7 @@ public class ControlTests
     {
         using (Host host = new Host(0, false))
         {
-            Assert.Equal(new[]
-            {
-                "DO_0 Normal DO OFF 0",
-                "DO_1 Alarm DO ON 1",
-                "  AI_0_High_Alarm(Latch) 1",
-                "  AI_1_Low_Alarm(Momentary) 0",
-                "DO_2 Normal DO ON 1",
-                "DO_3 Alarm DO OFF 0",
-                "  AI_1_High_Alarm(Momentary) 0",
-            }, host.Tree());
+            Assert.Equal(OnlineView, host.Tree());
         }
     }
 
@@ -59,12 +62,14 @@ public class ControlTests
     }
 
     [Theory]
-    [InlineData("btnSetPowerOn", "rdoPO", "_Power On Value", "!00040000")]
-    [InlineData("btnSetSafeValue", "rdoSA", "_Safe Value", "!00000004")]
+    [InlineData("btnSetPowerOn", "rdoPO", "_Power On Value", "!00040008")]
+    [InlineData("btnSetSafeValue", "rdoSA", "_Safe Value", "!00080004")]
     public void SetValueIsReadBackInItsView(string button, string view, string text, string masks)
     {
         using (Host host = new Host(0, false))
         {
+            // the other mask, stored before, stays
+            host.Send("$PW00080008");
             host.Child<Button>(button).PerformClick();
             Assert.Equal(masks, host.Send("$PR"));
 
@@ -100,7 +105,7 @@ public class ControlTests
     {
         using (Host host = new Host(0, false))
         {
-            host.control.UpdateAlarmMap(new[] { Host.Alarm("D", 1), Host.Alarm("M", 3) }, new[] { Host.Alarm("D", 0), Host.Alarm("D", 1) });
+            host.control.UpdateAlarmMap(Host.Alarms(Host.Alarm("M", 3), Host.Alarm("D", 1)), Host.Alarms(Host.Alarm("D", 0), Host.Alarm("D", 1)));
             host.Refresh();
             Assert.Equal(new[] { "DO_1 Normal DO ON 1", "DO_2 Normal DO ON 1" }, host.Tree().Skip(1).Take(2));
         }
@@ -132,14 +137,14 @@ public class ControlTests
     }
 
     [Fact]
-    public void TheControlKeepsAnAlarmMappingWhenItsReadFails()
+    public void TheControlKeepsItsOutputsAndAlarmMappingWhenItsReadsFail()
     {
         using (Host host = new Host(0, false))
         {
             host.StopModule();
             host.control.UpdateAlarmMap(host.hiAI, host.loAI);
             host.Refresh();
-            Assert.Equal(new[] { "  AI_0_High_Alarm(Latch) 1", "  AI_1_Low_Alarm(Momentary) 0" }, host.Tree().Skip(2).Take(2));
+            Assert.Equal(OnlineView, host.Tree());
         }
     }
 }

@@ -11,7 +11,7 @@ using LANNOTRA;
 
 /// <summary>
 /// Does the host program's part as the example does, against the module stand-in started in its
-/// own process: 2 AI and 4 DO, AI 0's high alarm latched on DO 1 and on, AI 1's low alarm
+/// own process: 11 AI and 4 DO, AI 10's high alarm latched on DO 1 and on, AI 10's low alarm
 /// momentary on DO 1, AI 1's high alarm momentary on DO 3; DO 2 is written on.
 /// </summary>
 sealed class Host : IDisposable
@@ -19,8 +19,8 @@ sealed class Host : IDisposable
     public readonly CIO io;
     public MultiDOAlarmCtrl control;
     // the online host's alarm settings
-    public readonly AI_AlarmStruc[] hiAI = { Alarm("L", 1), Alarm("M", 3) };
-    public readonly AI_AlarmStruc[] loAI = { Alarm("D", 0), Alarm("M", 1) };
+    public readonly AI_AlarmStruc[] hiAI = Alarms(Alarm("M", 3), Alarm("L", 1));
+    public readonly AI_AlarmStruc[] loAI = Alarms(Alarm("D", 0), Alarm("M", 1));
     readonly Form form = new Form();
     readonly Process module;
     readonly List<string> log = new List<string>();
@@ -33,7 +33,7 @@ sealed class Host : IDisposable
         int port = ((IPEndPoint)probe.LocalEndpoint).Port;
         probe.Stop();
         string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Module.exe");
-        ProcessStartInfo start = new ProcessStartInfo("mono", exe + " " + port + " 2 4 H0:L:1* L1:M:1 H1:M:3");
+        ProcessStartInfo start = new ProcessStartInfo("mono", exe + " " + port + " 11 4 H10:L:1* L10:M:1 H1:M:3");
         start.UseShellExecute = false;
         start.RedirectStandardOutput = true;
         module = Process.Start(start);
@@ -41,7 +41,7 @@ sealed class Host : IDisposable
         module.BeginOutputReadLine();
 
         io = new CIO();
-        io.module.aiCh = 2;
+        io.module.aiCh = 11;
         io.module.doCh = 4;
         io.module.autoConfig = autoConfig;
         io.useProtocol = useProtocol;
@@ -72,6 +72,17 @@ sealed class Host : IDisposable
         alarm.alarmMode = mode;
         alarm.alarmDOCh = doCh;
         return alarm;
+    }
+
+    /// <summary>
+    /// The online host's 11 AI channels: ai1 for AI 1, ai10 for AI 10, the others disabled.
+    /// </summary>
+    public static AI_AlarmStruc[] Alarms(AI_AlarmStruc ai1, AI_AlarmStruc ai10)
+    {
+        AI_AlarmStruc[] alarms = Enumerable.Repeat(Alarm("D", 0), 11).ToArray();
+        alarms[1] = ai1;
+        alarms[10] = ai10;
+        return alarms;
     }
 
     public void Refresh()
