@@ -260,8 +260,8 @@ namespace LANNOTRA
             {
                 powerONValue = po;
                 safeValue = sa;
-                Protocol.toBinary((uint)po, gIO.module.doCh, powerOnBit);
-                Protocol.toBinary((uint)sa, gIO.module.doCh, safeBit);
+                Protocol.toBinary(po, gIO.module.doCh, powerOnBit);
+                Protocol.toBinary(sa, gIO.module.doCh, safeBit);
             }
 
             return status;
@@ -362,9 +362,9 @@ namespace LANNOTRA
                 // other mode leaves it a normal output. Each alarmDOCh used here must be below
                 // DOCh, and both arrays need at least AICh entries.
                 if (hiAlarmStruct[i].alarmMode == "M" || hiAlarmStruct[i].alarmMode == "L")
-                    doAlarmMap[(int)hiAlarmStruct[i].alarmDOCh].isAlarmDO = true;
+                    doAlarmMap[hiAlarmStruct[i].alarmDOCh].isAlarmDO = true;
                 if (loAlarmStruct[i].alarmMode == "M" || loAlarmStruct[i].alarmMode == "L")
-                    doAlarmMap[(int)loAlarmStruct[i].alarmDOCh].isAlarmDO = true;
+                    doAlarmMap[loAlarmStruct[i].alarmDOCh].isAlarmDO = true;
             }
             getDOMapChannel();
         }
@@ -743,7 +743,7 @@ namespace LANNOTRA
                 // Offline, the mask is kept in doValue so that DOReadBack can return it as if read
                 // from the module.
                 if (!gIO.isOffline)
-                    status = AIProtocol.SetAI_DOOutput(gIO, ref cmdStatus, (short)(-1), tempInt);
+                    status = AIProtocol.SetAI_DOOutput(gIO, ref cmdStatus, -1, tempInt);
                 else
                     doValue = (ushort)tempInt;
             }
