@@ -728,13 +728,13 @@ namespace LANNOTRA
         short UpdateOutputDO(int doIndex)
         {
             short status = 0;
-            short tempInt = 0;
+            short doMask = 0;
             // Builds one mask from normal outputs only, with alarm-driven bits left at 0. For
             // example, normal DO0 and DO2 on gives 5.
             for (int i = 0; i < DOCh; i++)
             {
                 if (!doAlarmMap[i].isAlarmDO)
-                    tempInt += (short)(doAlarmMap[i].status << i);
+                    doMask += (short)(doAlarmMap[i].status << i);
             }
 
             CmdDebug cmdStatus = new CmdDebug("UpdateOutputDO");
@@ -743,9 +743,9 @@ namespace LANNOTRA
                 // Offline, the mask is kept in doValue so that DOReadBack can return it as if read
                 // from the module.
                 if (!gIO.isOffline)
-                    status = AIProtocol.SetAI_DOOutput(gIO, ref cmdStatus, -1, tempInt);
+                    status = AIProtocol.SetAI_DOOutput(gIO, ref cmdStatus, -1, doMask);
                 else
-                    doValue = (ushort)tempInt;
+                    doValue = (ushort)doMask;
             }
             else
                 status = AIProtocol.SetAI_DOOutput(gIO, ref cmdStatus, (short)doIndex, doAlarmMap[doIndex].status);
@@ -755,11 +755,11 @@ namespace LANNOTRA
         {
             short status = 0;
             short rDO = 0;
-            byte[] uint_num = new byte[DOCh];
+            byte[] doStatus = new byte[DOCh];
             CmdDebug cmdStatus = new CmdDebug("ReadDO");
             if (!gIO.isOffline)
             {
-                status = AIProtocol.GetMulti_AI_DOStatus(gIO, ref cmdStatus, ref rDO, uint_num);
+                status = AIProtocol.GetMulti_AI_DOStatus(gIO, ref cmdStatus, ref rDO, doStatus);
                 if (status == 0)
                     doValue = (ushort)rDO;
             }
@@ -767,14 +767,14 @@ namespace LANNOTRA
             {
                 // Expands the cached mask back into one byte per channel, using the same bit order
                 // that UpdateOutputDO uses to build it.
-                Protocol.toBinary(doValue, DOCh, uint_num);
+                Protocol.toBinary(doValue, DOCh, doStatus);
             }
 
             // Statuses are copied only when the read succeeds, so a failed read keeps the state
             // shown for every output.
             if (status == 0)
                 for (int i = 0; i < DOCh; i++)
-                    doAlarmMap[i].status = uint_num[i];
+                    doAlarmMap[i].status = doStatus[i];
 
             return status;//Status
         }
